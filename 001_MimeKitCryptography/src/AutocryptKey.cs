@@ -5,6 +5,7 @@ using System.Linq;
 
 using Org.BouncyCastle.Bcpg;
 using Org.BouncyCastle.Bcpg.OpenPgp;
+using Org.BouncyCastle.Bcpg.Sig;
 
 using MimeKit.Utils;
 
