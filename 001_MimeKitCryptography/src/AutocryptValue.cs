@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 
@@ -38,10 +39,10 @@ namespace MimeKit.Cryptography {
 		internal static string Canonicalize (string address)
 		{
 			if (address == null)
-				throw new System.ArgumentNullException (nameof (address));
+				throw new ArgumentNullException (nameof (address));
 
 			if (!TryCanonicalize (address, out var canonical))
-				throw new System.ArgumentException ("Expected a single addr-spec.", nameof (address));
+				throw new ArgumentException ("Expected a single addr-spec.", nameof (address));
 
 			return canonical;
 		}
