@@ -9,6 +9,7 @@ namespace MimeKit.Text {
 	/// <remarks>
 	/// It keeps the stack of open elements, with the implied closes, the ignored and merged tags, the
 	/// misnested formatting and the foreign content of the standard's rules, but builds no document.
+	/// Unlike the standard, an unknown element written with "/&gt;" is closed at once.
 	/// </remarks>
 	public class HtmlTreeConstruction
 	{
@@ -285,9 +286,10 @@ namespace MimeKit.Text {
 
 		/// <summary>
 		/// The index of the innermost open element of that name (any heading for a heading) in
-		/// scope, or -1.
+		/// scope, or -1. For the parts of a table, as in the standard's table scope, only html,
+		/// table and template bound the search, so that &lt;/table&gt; also closes an open cell.
 		/// </summary>
-		int InScope (string name, bool heading)
+		int InScope (string name, bool heading, bool table)
 		{
 			for (int i = stack.Count - 1; i >= 0; i--) {
 				var element = stack[i];
@@ -295,7 +297,7 @@ namespace MimeKit.Text {
 				if (heading ? IsHeading (element.Id) : element.Name == name)
 					return i;
 
-				if ((element.Kind & Category.Scope) != 0)
+				if (table ? element.Id is HtmlTagId.Html or HtmlTagId.Table or HtmlTagId.Template : (element.Kind & Category.Scope) != 0)
 					break;
 			}
 
@@ -568,7 +570,7 @@ namespace MimeKit.Text {
 
 			// A new a closes an open one as its end tag would; one waiting to be reopened is dropped.
 			if (id == HtmlTagId.A) {
-				int a = InScope ("a", false);
+				int a = InScope ("a", false, false);
 
 				if (a >= 0) {
 					formatting.Remove (stack[a]);
@@ -609,8 +611,9 @@ namespace MimeKit.Text {
 			if (IsHeading (id) && stack.Count > 0 && IsHeading (stack[^1].Id))
 				PopTo (stack.Count - 1, true);
 
-			// Void elements, and svg or math closed with "/>", are not pushed.
-			if (!id.IsEmptyElement () && (ns == HtmlNamespace.Html || !tag.IsEmptyElement))
+			// Void elements are not pushed, nor, as the converters have it, svg, math and unknown
+			// elements closed with "/>".
+			if (!id.IsEmptyElement () && (id != HtmlTagId.Unknown || !tag.IsEmptyElement))
 				Push (tag, name, ns);
 		}
 
@@ -624,7 +627,7 @@ namespace MimeKit.Text {
 			if (isFormatting && Recovery && RemovePending (name))
 				return;
 
-			int index = InScope (name, IsHeading (tag.Id));
+			int index = InScope (name, IsHeading (tag.Id), tag.Id == HtmlTagId.Table || (Categories[(int) tag.Id] & Category.TablePart) != 0);
 
 			if (index < 0) {
 				disposition = TagDisposition.Ignored;
