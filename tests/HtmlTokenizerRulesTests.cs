@@ -72,7 +72,7 @@ namespace Tests {
 
 		[Theory]
 		[InlineData ("<p><b>x<p>y</b>z", "**x**\n\n**y**z\n")]
-		[InlineData ("<p><b>x</p>y</b>z", "**x**\n\n**y**z\n")]
+		[InlineData ("<p><b>x</p></b>y", "**x**\n\ny\n")]
 		[InlineData ("<p><i>a<div>b</i>c</div>", "_a_\n\n*b*c\n")]
 		public void ReopensMisnestedFormatting (string html, string expected)
 		{
@@ -92,6 +92,14 @@ namespace Tests {
 			Assert.Equal (expected, Text (html));
 		}
 
+		[Fact]
+		public void PassesANulOnInDataOnly ()
+		{
+			Assert.Equal ("a\0b", Text ("a\0b"));
+			Assert.Equal ("a\uFFFDb", Text ("<textarea>a\0b</textarea>"));
+			Assert.Throws<FormatException> (() => Markdown ("a\0b"));
+		}
+
 		[Theory]
 		[InlineData ("&amp;&lt;&gt;&quot;&copy;&hellip; &#65;&#x42;&#X43; &#x80;&#0;", "&<>\"©… ABC €\uFFFD")]
 		[InlineData ("&notit; &notin; &foo; &#; &amp &ampx", "¬it; ∉ &foo; &#; & &x")]
@@ -106,7 +114,7 @@ namespace Tests {
 		[InlineData ("a<!-- b", "a")]
 		[InlineData ("a<", "a<")]
 		[InlineData ("a</", "a</")]
-		[InlineData ("a<!--><!---><!--x--!>b<?x>c</ x>d<!x>e</>f", "abcdef")]
+		[InlineData ("a<!-->b<!--->c-->d<!--x--!>e<?x>f</ x>g<!x>h</>i", "abc-->defghi")]
 		public void DropsTruncatedTagsAndComments (string html, string expected)
 		{
 			Assert.Equal (expected, Text (html));
