@@ -81,8 +81,6 @@ namespace MimeKit.Text {
 	/// </remarks>
 	public class HtmlAttributeCollection
 	{
-		internal static readonly HtmlAttributeCollection Empty = new HtmlAttributeCollection ();
-
 		readonly List<HtmlAttribute> attributes = new List<HtmlAttribute> ();
 		HashSet<string> names;
 
