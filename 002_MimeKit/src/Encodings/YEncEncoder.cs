@@ -120,13 +120,17 @@ namespace MimeKit.Encodings {
 				hasPending = false;
 			}
 
-			if (column > 0) {
-				Buffer.BlockCopy (newLine, 0, output, outputIndex, newLine.Length);
-				outputIndex += newLine.Length;
-				column = 0;
-			}
+			if (column > 0)
+				EndLine (output, ref outputIndex);
 
 			return outputIndex;
+		}
+
+		void EndLine (byte[] output, ref int outputIndex)
+		{
+			Buffer.BlockCopy (newLine, 0, output, outputIndex, newLine.Length);
+			outputIndex += newLine.Length;
+			column = 0;
 		}
 
 		void EncodeByte (byte value, bool last, byte[] output, ref int outputIndex)
@@ -158,11 +162,8 @@ namespace MimeKit.Encodings {
 			output[outputIndex++] = c;
 			column++;
 
-			if (column >= lineLength) {
-				Buffer.BlockCopy (newLine, 0, output, outputIndex, newLine.Length);
-				outputIndex += newLine.Length;
-				column = 0;
-			}
+			if (column >= lineLength)
+				EndLine (output, ref outputIndex);
 		}
 	}
 }

@@ -211,7 +211,7 @@ namespace MimeKit.Text {
 			return inputEnd - inputIndex > offset || Fill (offset + 1) > offset ? input[inputIndex + offset] : -1;
 		}
 
-		static bool IsSpace (int c)
+		internal static bool IsSpace (int c)
 		{
 			return c == ' ' || c == '\t' || c == '\n' || c == '\r' || c == '\f';
 		}

@@ -340,16 +340,25 @@ namespace MimeKit.Text {
 				PopTo (index, true);
 		}
 
-		Element Push (HtmlTagToken tag, string name, HtmlNamespace ns)
+		// Puts the element on the stack, unless that would make more than MaxElementDepth open elements.
+		bool Add (Element element)
 		{
 			if (stack.Count >= tokenizer.MaxElementDepth) {
 				DepthExceeded = true;
-				return null;
+				return false;
 			}
 
+			stack.Add (element);
+
+			return true;
+		}
+
+		Element Push (HtmlTagToken tag, string name, HtmlNamespace ns)
+		{
 			var element = new Element (tag, name, ns);
 
-			stack.Add (element);
+			if (!Add (element))
+				return null;
 
 			if (Recovery && (element.Kind & Category.Marker) != 0)
 				formatting.Add (null);
@@ -427,14 +436,11 @@ namespace MimeKit.Text {
 				i--;
 
 			for (; i < formatting.Count; i++) {
-				if (stack.Count >= tokenizer.MaxElementDepth) {
-					DepthExceeded = true;
-					return;
-				}
-
 				var element = new Element (formatting[i].Tag, formatting[i].Name, HtmlNamespace.Html);
 
-				stack.Add (element);
+				if (!Add (element))
+					return;
+
 				formatting[i] = element;
 			}
 		}
@@ -455,7 +461,7 @@ namespace MimeKit.Text {
 			bool space = true;
 
 			foreach (char c in text) {
-				if (c != ' ' && c != '\t' && c != '\n' && c != '\r' && c != '\f') {
+				if (!HtmlTokenizer.IsSpace (c)) {
 					space = false;
 					break;
 				}
