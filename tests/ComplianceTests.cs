@@ -83,7 +83,7 @@ namespace Tests {
 
 			options.MaxIssuesPerViolation = 5;
 			Assert.Equal (5, options.Clone ().MaxIssuesPerViolation);
-			Assert.Equal (0, HtmlComplianceOptions.Default.MaxIssuesPerViolation);
+			Assert.Equal (100, HtmlComplianceOptions.Default.MaxIssuesPerViolation);
 			Assert.Throws<ArgumentOutOfRangeException> (() => options.MaxIssuesPerViolation = -1);
 		}
 
@@ -94,7 +94,7 @@ namespace Tests {
 
 			options.MaxIssuesPerViolation = 5;
 			Assert.Equal (5, options.Clone ().MaxIssuesPerViolation);
-			Assert.Equal (0, RtfComplianceOptions.Default.MaxIssuesPerViolation);
+			Assert.Equal (100, RtfComplianceOptions.Default.MaxIssuesPerViolation);
 			Assert.Throws<ArgumentOutOfRangeException> (() => options.MaxIssuesPerViolation = -1);
 		}
 	}

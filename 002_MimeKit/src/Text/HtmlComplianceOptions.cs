@@ -13,9 +13,10 @@ namespace MimeKit.Text {
 		public static readonly HtmlComplianceOptions Default = new HtmlComplianceOptions ();
 
 		/// <summary>
-		/// Zero is the starting value. The property's setter does not accept negative values.
+		/// Starts at 100, so new and Default options report issues. The property's setter does not
+		/// accept negative values.
 		/// </summary>
-		int maxIssuesPerViolation = 0;
+		int maxIssuesPerViolation = 100;
 
 		/// <summary>
 		/// Get or set the maximum number of issues of any one type that will be

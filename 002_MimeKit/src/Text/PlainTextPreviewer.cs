@@ -83,9 +83,9 @@ namespace MimeKit.Text
 				space = false;
 			}
 
-			// Drop the single space left by whitespace at the end of the kept text. Example: "  a
-			// b " gives "a b".
-			if (space && length > 0)
+			// Drop the single space left by whitespace at the end of the text. Example: "  a
+			// b " gives "a b". When input remains, the ellipsis takes that space's place instead.
+			if (space && length > 0 && i == text.Length)
 				length--;
 
 			// Input remains only when the buffer filled, so the last kept character becomes the

@@ -11,9 +11,9 @@ namespace MimeKit.Text
 	public class RtfComplianceOptions
 	{
 		/// <summary>
-		/// Starts at zero, because no constructor sets another value.
+		/// Starts at 100, so new and Default options report issues.
 		/// </summary>
-		int maxIssuesPerViolation;
+		int maxIssuesPerViolation = 100;
 
 		public RtfComplianceOptions ()
 		{

@@ -531,12 +531,12 @@ namespace MimeKit.Tnef {
 
 				// The caller's placeholder callback is asked about the TNEF attachment itself.
 				if (callback is not null) {
-					string text = callback (tnef.Attachments[index], entity);
+					string caption = callback (tnef.Attachments[index], entity);
 
 					// An empty string leaves the position unmarked.
-					if (!string.IsNullOrEmpty (text)) {
+					if (!string.IsNullOrEmpty (caption)) {
 						texts ??= new string[order.Count];
-						texts[i] = text;
+						texts[i] = caption;
 					}
 				}
 			}
@@ -753,11 +753,13 @@ namespace MimeKit.Tnef {
 					alternatives.Add (CreateRtfBodyPart ("plain", ConvertRtf (text)));
 
 					// Reuse the HTML rendering generated while checking for an encapsulated
-					// HTML body, rather than converting the RTF document a second time.
-					var content = rtfHtml ?? ConvertRtf (html);
-					// Clearing the field hands the stream over to the part, so the finally block
-					// in Convert does not dispose it.
-					rtfHtml = null;
+					// HTML body, rather than converting the RTF document a second time, unless
+					// placeholders or a footer were prepared, which that rendering lacks.
+					var content = (html.AttachmentPlaceholderCallback is null && html.Footer is null ? rtfHtml : null) ?? ConvertRtf (html);
+					// Clearing the field hands a reused stream over to the part, so the finally
+					// block in Convert does not dispose it.
+					if (content == rtfHtml)
+						rtfHtml = null;
 
 					// The HTML cached while scanning references has been read to its end, so it is
 					// rewound before the part uses it.
