@@ -957,7 +957,7 @@ namespace MimeKit.Tnef {
 		void ApplyAttachmentProperties (MimeEntity entity, TnefAttachment attachment, string label)
 		{
 			var properties = attachment.Properties;
-			string disposition;
+			string displayName;
 
 			// Apply the content-disposition which the sender specified, if any.
 			if (properties.GetString (TnefPropertyTag.AttachDispositionW) is string value && ContentDisposition.TryParse (value, out var cd))
@@ -983,8 +983,8 @@ namespace MimeKit.Tnef {
 			}
 
 			// Always record the display name, when there is one.
-			if ((disposition = properties.GetString (TnefPropertyTag.DisplayNameW)) is not null && disposition.Length > 0)
-				entity.ContentType.Name = disposition;
+			if ((displayName = properties.GetString (TnefPropertyTag.DisplayNameW)) is not null && displayName.Length > 0)
+				entity.ContentType.Name = displayName;
 
 			// Record the size and the creation and modification dates.
 			if (properties.GetInt32 (TnefPropertyTag.AttachSize) is int size and >= 0) {
