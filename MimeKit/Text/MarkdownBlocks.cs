@@ -370,7 +370,7 @@ namespace MimeKit.Text {
 				while (i < text.Length && text[i] != ' ' && text[i] != '\n') {
 					// Character 1 is a space that does not split words. It is measured as part of
 					// the word and only then becomes a real space.
-					if (text[i] == 1)
+					if (text[i] == MarkdownInlineRenderer.AtomicSpace)
 						text[i] = ' ';
 
 					if (i == start || !char.IsSurrogatePair (text[i - 1], text[i]))
@@ -436,7 +436,7 @@ namespace MimeKit.Text {
 					Write (text, start, i);
 					WriteAscii (@"\");
 					start = i;
-				} else if (c == 1) {
+				} else if (c == MarkdownInlineRenderer.AtomicSpace) {
 					text[i] = ' ';
 				}
 
