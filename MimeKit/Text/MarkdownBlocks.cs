@@ -728,7 +728,7 @@ namespace MimeKit.Text {
 		void RenderList (MarkdownNode node)
 		{
 			bool ordered = node.Name == "ol";
-			bool tight = true;
+			bool firstItem = true;
 			bool reversed = ordered && node.HasAttribute ("reversed");
 			// A list starting right where the previous one ended, at the same level, would merge
 			// with it in Markdown, so the delimiter or bullet is switched.
@@ -763,7 +763,7 @@ namespace MimeKit.Text {
 					// delimiter, which starts a new list whose first number is honoured.
 					if (TryGetNumber (child, "value", out long value) &&
 						value != number) {
-						if (!tight)
+						if (!firstItem)
 							separator = separator == '.' ? ')' : '.';
 
 						number = value;
@@ -786,7 +786,7 @@ namespace MimeKit.Text {
 					markerText = bullet == '-' ? "-" : "*";
 				}
 
-				tight = false;
+				firstItem = false;
 				int before = lines;
 				prefixes.Add(new Prefix (markerText, escaped ? 2 : markerText.Length + 1));
 
