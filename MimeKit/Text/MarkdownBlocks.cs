@@ -331,7 +331,7 @@ namespace MimeKit.Text {
 			char[] text = GetInlines (first, stop);
 
 			bool twoSpaces = options.HardBreak == MarkdownHardBreak.TwoSpaces;
-			bool mark = false, pending = false;
+			bool lineStarted = false, pending = false;
 			int indent = 0;
 
 			for (int i = 0; i < text.Length;) {
@@ -345,21 +345,21 @@ namespace MimeKit.Text {
 					while (next < text.Length && text[next] == ' ')
 						next++;
 
-					if (!mark) indent = BeginLine ();
+					if (!lineStarted) indent = BeginLine ();
 
 					// A break at the end of the paragraph would not survive as "  " or "\". In
 					// two-space mode neither would one on an empty line or straight after another
 					// break. In those cases "<br>" is written inline, the line goes on, and 4
 					// columns are added.
-					if (next == text.Length || (twoSpaces && (!mark || pending))) {
+					if (next == text.Length || (twoSpaces && (!lineStarted || pending))) {
 						WriteAscii ("<br>");
 						indent += 4;
-						mark = pending = true;
+						lineStarted = pending = true;
 						i = next;
 					} else {
 						WriteAscii (twoSpaces ? "  " : @"\");
 						EndLine ();
-						mark = pending = false;
+						lineStarted = pending = false;
 					}
 
 					continue;
@@ -383,15 +383,15 @@ namespace MimeKit.Text {
 				// is the joining space. Example: column 76, a word 4 wide and MaxLineLength 80
 				// give 81, so the word starts a new line. Zero disables wrapping, and the long
 				// cast keeps the sum from overflowing.
-				if (mark && !pending && options.MaxLineLength != 0 &&
+				if (lineStarted && !pending && options.MaxLineLength != 0 &&
 					(long) indent + width + 1 > options.MaxLineLength) {
 					EndLine ();
-					mark = false;
+					lineStarted = false;
 				}
 
-				if (!mark) {
+				if (!lineStarted) {
 					indent = BeginLine ();
-					mark = true;
+					lineStarted = true;
 				} else if (!pending) {
 					WriteAscii (" ");
 					indent++;
@@ -402,7 +402,7 @@ namespace MimeKit.Text {
 				pending = false;
 			}
 
-			if (mark)
+			if (lineStarted)
 				EndLine ();
 		}
 
@@ -677,15 +677,15 @@ namespace MimeKit.Text {
 				WriteAscii (language);
 			EndLine ();
 
-			bool mark = false;
+			bool lineStarted = false;
 			previous = '\0';
 			foreach (char c in PreformattedText (root)) {
-				if (!mark)
+				if (!lineStarted)
 					BeginLine (c == '\n');
 
 				if (c == '\n') {
 					EndLine ();
-					mark = false;
+					lineStarted = false;
 				} else {
 					if (!char.IsSurrogatePair (previous, c)) {
 						CheckAvailable (1);
@@ -695,13 +695,13 @@ namespace MimeKit.Text {
 					}
 
 					Append (c);
-					mark = true;
+					lineStarted = true;
 				}
 
 				previous = c;
 			}
 
-			if (mark)
+			if (lineStarted)
 				EndLine ();
 
 			BeginLine ();
