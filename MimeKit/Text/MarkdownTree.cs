@@ -273,8 +273,8 @@ namespace MimeKit.Text
 			// Foreign elements close themselves only through "/>". HTML elements close themselves
 			// by being void, and unknown ones also by "/>", except template, which must stay open
 			// to hide its content.
-			var disposition = foreign ? tag.IsEmptyElement : HtmlTreeConstruction.IsVoidElement (tag.Id, name);
-			bool selfClosing = (disposition || (tag.IsEmptyElement && tag.Id == HtmlTagId.Unknown && name != "template"));
+			var isVoid = foreign ? tag.IsEmptyElement : HtmlTreeConstruction.IsVoidElement (tag.Id, name);
+			bool selfClosing = (isVoid || (tag.IsEmptyElement && tag.Id == HtmlTagId.Unknown && name != "template"));
 
 			if (selfClosing)
 				return;
