@@ -492,12 +492,12 @@ struct MarkdownInlineRenderer
 		Append ("](");
 		AppendDestination (url);
 		if (!string.IsNullOrEmpty (title)) {
-			Append ('\u0001');
+			Append (AtomicSpace);
 			Append ('"');
 			for (var index = 0; index < title.Length; index++) {
 				char c = title[index];
 				if (c == ' ') {
-					Append ('\u0001');
+					Append (AtomicSpace);
 				} else if (c < ' ' || c == 0x7F) {
 					AppendEntity (c);
 				} else if (c == '&' && StartsEntity (title, index)) {
@@ -626,7 +626,7 @@ struct MarkdownInlineRenderer
 						Append (AtomicSpace);
 					} else {
 						hasNbsp = true;
-						if (c == 0x01)
+						if (c == AtomicSpace)
 							Append ("\\x01");
 						else
 							Append (c);
