@@ -603,11 +603,11 @@ struct MarkdownInlineRenderer
 
 	/// <summary>
 	/// Code text is built in a separate builder. A CRLF pair counts as one break, and breaks and
-	/// spaces become AtomicSpace. hasNbsp is set by any other character.
+	/// spaces become AtomicSpace. hasNonSpace is set by any other character.
 	/// </summary>
 	void Code (MarkdownNode root)
 	{
-		bool wasCr = false, hasNbsp = false;
+		bool wasCr = false, hasNonSpace = false;
 		int maxTicks = 0, ticks = 0;
 		var parent = output;
 		output = new StringBuilder ();
@@ -625,7 +625,7 @@ struct MarkdownInlineRenderer
 					if (c is '\n' or '\r' or ' ') {
 						Append (AtomicSpace);
 					} else {
-						hasNbsp = true;
+						hasNonSpace = true;
 						if (c == AtomicSpace)
 							Append ("\\x01");
 						else
@@ -655,17 +655,17 @@ struct MarkdownInlineRenderer
 		// Padding is needed when the content starts or ends with a backtick. It is also needed
 		// when the content has both edges as spaces around other text, since one space is stripped
 		// from each end.
-		var escapes = first == '`' || last == '`' || hasNbsp && first == AtomicSpace && last == AtomicSpace;
+		var padded = first == '`' || last == '`' || hasNonSpace && first == AtomicSpace && last == AtomicSpace;
 		// Checked in long here because these appends bypass Reserve.
-		long length = content.Length + 2L * (maxTicks + 1) + (escapes ? 2 : 0);
+		long length = content.Length + 2L * (maxTicks + 1) + (padded ? 2 : 0);
 		if (length > limit - output.Length)
 			throw new FormatException ("The Markdown output length limit has been exceeded.");
 
 		output.Append ('`', maxTicks + 1);
-		if (escapes)
+		if (padded)
 			output.Append (AtomicSpace);
 		output.Append (content);
-		if (escapes)
+		if (padded)
 			output.Append (AtomicSpace);
 		output.Append ('`', maxTicks + 1);
 	}
