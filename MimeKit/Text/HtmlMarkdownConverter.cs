@@ -437,8 +437,8 @@ struct MarkdownInlineRenderer
 		if (style == MarkdownInlineRenderStyle.Emphasis) {
 			// '_' cannot open or close next to a word character, so '*' is used there. After a '*'
 			// the other form keeps the two runs from merging into one longer run.
-			bool leftFlanking = before.Class == DelimiterClass.Word || next.Class == DelimiterClass.Word;
-			delimiter = before.Value != '*' && (leftFlanking || (before.Value == '_' && !EndsInMarker ("_"))) ? "*" : "_";
+			bool besideWord = before.Class == DelimiterClass.Word || next.Class == DelimiterClass.Word;
+			delimiter = before.Value != '*' && (besideWord || (before.Value == '_' && !EndsInMarker ("_"))) ? "*" : "_";
 		} else if (style == MarkdownInlineRenderStyle.Strong) {
 			delimiter = before.Value == '*' && !EndsInMarker ("**") ? "__" : "**";
 		} else {
