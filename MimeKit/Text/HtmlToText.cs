@@ -511,11 +511,11 @@ namespace MimeKit.Text {
 					CloseInScope ("dt", "dl");
 				}
 
-				bool nested = contexts.SuppressContent || SuppressesContent (tag);
+				bool suppressed = contexts.SuppressContent || SuppressesContent (tag);
 
 				// Void elements are never pushed, so they do not count toward the depth limit.
 				if (HtmlTagIdExtensions.IsEmptyElement (tag.Id)) {
-					if (!nested) {
+					if (!suppressed) {
 						switch (tag.Id) {
 						case HtmlTagId.Br: LineBreak (); break;
 						case HtmlTagId.HR:
@@ -544,14 +544,14 @@ namespace MimeKit.Text {
 					Item = item,
 					Link = link,
 					Heading = heading,
-					SuppressInnerContent = nested,
-					Visible = !nested
+					SuppressInnerContent = suppressed,
+					Visible = !suppressed
 				};
 
 				contexts.Push (element);
 				elements.Add (element);
 
-				if (nested) {
+				if (suppressed) {
 					// Suppressed content still tracks list, item and heading so implicit closes
 					// pair up, but it changes no indent or marker.
 					if (IsList (tag.Id))
