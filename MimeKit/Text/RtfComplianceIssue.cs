@@ -45,7 +45,7 @@ namespace MimeKit.Text
 			// that range is rejected here even if the enumeration defines it. Offset counts from
 			// zero, while line and position count from one. default(RtfComplianceIssue) skips
 			// every check, and all its fields are zero.
-			if (((int) violation < 1 || (int) violation > 17) && violation != RtfComplianceViolation.TooManyComplianceIssues)
+			if ((violation < RtfComplianceViolation.MissingRtfHeader || violation > RtfComplianceViolation.GroupDepthLimitExceeded) && violation != RtfComplianceViolation.TooManyComplianceIssues)
 				throw new ArgumentOutOfRangeException (nameof (violation));
 
 			if (offset < 0)
