@@ -481,7 +481,7 @@ namespace MimeKit.Cryptography {
 					if (input.NextPacketTag () == PacketTag.CompressedData) {
 						var compressed = new PgpCompressedData (input);
 
-						using (var compressedStream = compressed.GetDataStream ((long) limit))
+						using (var compressedStream = compressed.GetDataStream (limit))
 						using (var packets = new BcpgInputStream (compressedStream)) {
 							ReadLiteral (packets, keyBlock, limit, cancellationToken);
 
