@@ -71,7 +71,7 @@ namespace Tests {
 			Assert.Throws<ArgumentOutOfRangeException> (() => HtmlComplianceIssue.GetSeverity (undefinedHtml));
 
 			Assert.Throws<ArgumentOutOfRangeException> (() => new RtfComplianceIssue (undefinedRtf, 0, 1, 1, 0));
-			Assert.Throws<ArgumentOutOfRangeException> (() => new RtfComplianceIssue ((RtfComplianceViolation) 18 + 1, 0, 1, 1, 0));
+			Assert.Throws<ArgumentOutOfRangeException> (() => new RtfComplianceIssue (RtfComplianceViolation.TooManyComplianceIssues + 1, 0, 1, 1, 0));
 			Assert.Throws<ArgumentOutOfRangeException> (() => new RtfComplianceIssue (RtfComplianceViolation.UndefinedFont, 0, 1, 1, -1));
 			Assert.Throws<ArgumentOutOfRangeException> (() => RtfComplianceIssue.GetRemarks (undefinedRtf));
 		}
