@@ -133,20 +133,20 @@ namespace MimeKit.Utils {
 
 		internal static bool SkipDotString (string text, ref int index, ref bool alabel)
 		{
-			int end;
+			int start;
 
 			do {
-				end = index;
+				start = index;
 
 				while (index < text.Length && IsAtext (text[index]))
 					index++;
 
 				// Empty atoms fail, so a leading dot, trailing dot or ".." makes the dot-string
 				// invalid.
-				if (index == end)
+				if (index == start)
 					return false;
 
-				if (HasAcePrefix (text, end, index))
+				if (HasAcePrefix (text, start, index))
 					alabel = true;
 
 				if (index >= text.Length || text[index] != '.')
