@@ -263,7 +263,7 @@ namespace MimeKit.Encodings {
 				// The encoder keeps a running CRC32 value that still needs the final inversion;
 				// XOR with 0xffffffff gives the standard CRC32 that the trailer prints as eight
 				// lowercase hex digits.
-				var checksum = (uint) (encoder.Checksum ^ 0xffffffff);
+				var checksum = encoder.Checksum ^ 0xffffffff;
 				var trailer = CreateTrailer (header, checksum, fileChecksum);
 				YEncFormat.Write (stream, trailer, trailer.Length, cancellationToken);
 				success = true;
@@ -351,7 +351,7 @@ namespace MimeKit.Encodings {
 				await stream.WriteAsync (buffer, 0, count, cancellationToken).ConfigureAwait (false);
 
 				// Final CRC32 inversion, matching the synchronous path.
-				var checksum = (uint) (encoder.Checksum ^ 0xffffffff);
+				var checksum = encoder.Checksum ^ 0xffffffff;
 				var trailer = CreateTrailer (header, checksum, fileChecksum);
 				await stream.WriteAsync (trailer, 0, trailer.Length, cancellationToken).ConfigureAwait (false);
 				success = true;
