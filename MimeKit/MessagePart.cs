@@ -27,13 +27,13 @@ namespace MimeKit {
 		/// <remarks>
 		/// Prepares the <see cref="MessagePart"/> to be encoded with the specified encoding constraints.
 		/// </remarks>
-		/// <param name="as">The encoding constraint.</param>
-		/// <param name="at">The maximum width of a line when encoding.</param>
-		public override void Prepare (EncodingConstraint @as, int at = 78)
+		/// <param name="constraint">The encoding constraint.</param>
+		/// <param name="maxLineLength">The maximum width of a line when encoding.</param>
+		public override void Prepare (EncodingConstraint constraint, int maxLineLength = 78)
 		{
 			// With no content or no constraint, the early return also leaves the content headers
 			// unprepared.
-			if (ContentObject is null || @as == EncodingConstraint.None)
+			if (ContentObject is null || constraint == EncodingConstraint.None)
 				return;
 
 			using (var memory = new MemoryBlockStream ()) {
@@ -52,7 +52,7 @@ namespace MimeKit {
 						filtered.Flush ();
 					}
 
-					ConstrainEncoding (@as, measure);
+					ConstrainEncoding (constraint, measure);
 				}
 			}
 
