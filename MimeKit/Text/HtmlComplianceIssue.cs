@@ -547,7 +547,7 @@ namespace MimeKit.Text {
 		/// </exception>
 		public static string? GetRemarks (HtmlComplianceViolation violation)
 		{
-			// Every case returns a string, so although the return type is nullable, the shown code
+			// Every case returns a string, so although the return type is nullable, this method
 			// never returns null. An unlisted value throws rather than yielding null, so a caller
 			// cannot use null to detect a violation without remarks.
 			switch (violation) {
